@@ -117,7 +117,7 @@ namespace DralaTra
 
         private static void EnsureStopped()
         {
-            string name = "Local\\DRAREVIOColetorFiscal-" + WindowsIdentity.GetCurrent().User.Value;
+            string name = "Local\\DRAREVIOColetorFiscal-" + Environment.UserName;
             try
             {
                 using (Mutex mutex = Mutex.OpenExisting(name))
