@@ -18,6 +18,8 @@ public static class Fixture
     {
         return Encoding.UTF8.GetBytes("<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\"><NFe><infNFe Id=\"NFe" + key + "\"><ide><nNF>" + number + "</nNF><dhEmi>" + date + "T10:00:00-03:00</dhEmi></ide><emit><CNPJ>99988877700002</CNPJ><xNome>" + emitter + "</xNome></emit><dest><CNPJ>" + Own + "</CNPJ><xNome>Cliente Teste</xNome></dest><det nItem=\"1\"><prod><xProd>Parafuso</xProd><qCom>10</qCom><vProd>" + value + "</vProd></prod></det><total><ICMSTot><vNF>" + value + "</vNF></ICMSTot></total></infNFe></NFe><protNFe><infProt><chNFe>" + key + "</chNFe></infProt></protNFe></nfeProc>");
     }
+    public static string Root() { string d = AppDomain.CurrentDomain.BaseDirectory; while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d); return d; }
+    public static FiscalItem Sample(string kind, long nsu) { return Item(nsu, File.ReadAllBytes(Path.Combine(Root(), "stubs", "fiscal", "documentos", Own, kind, Values.Nsu(nsu) + ".xml"))); }
     public static FiscalItem Item(long nsu, byte[] xml) { return new FiscalItem { Nsu = nsu, Schema = "procNFe_v4.00.xsd", Xml = xml }; }
     public static T Get<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
 }
