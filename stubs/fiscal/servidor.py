@@ -29,7 +29,7 @@ def certificate(host):
         ca_crt, ca_key = os.path.join(CA, "ca.crt"), os.path.join(CA, "ca.key")
         if not os.path.exists(ca_crt):
             openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", ca_key, "-out", ca_crt, "-days", "3650",
-                    "-subj", "/CN=DRAREVIO stand-in CA", "-addext", "basicConstraints=critical,CA:TRUE", "-addext", "keyUsage=critical,keyCertSign,cRLSign")
+                    "-subj", "/CN=DRAREVIO stand-in CA " + os.urandom(4).hex(), "-addext", "basicConstraints=critical,CA:TRUE", "-addext", "keyUsage=critical,keyCertSign,cRLSign")
         if host is None:
             return ca_crt, ca_key
         base = os.path.join(CA, re.sub(r"[^a-z0-9.-]", "_", host.lower()))
