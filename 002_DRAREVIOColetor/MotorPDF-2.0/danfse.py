@@ -1,13 +1,11 @@
 """DANFSE do DRAREVIO Coletor: campos da NFS-e do padrão nacional, chamado por fiscal_pdf.py."""
 
 
-def build(root, text, find, date, money, party):
-    inf = find(root, "infNFSe")
-    key = text(root, "chNFSe") or (inf.get("Id", "")[3:] if inf is not None else "")
-    issuer = find(root, "emit") if find(root, "emit") is not None else find(root, "prest")
-    rows = ["Chave de acesso: " + key,
-            "Número: %s   Emissão: %s   Local: %s" % (text(root, "nNFSe"), date(text(root, "dhEmi", "dhProc")), text(root, "xLocEmi")),
-            party("Prestador", issuer), party("Tomador", find(root, "toma")),
-            "Valor líquido: " + money(text(root, "vLiq", "vServ")), "", "Descrição do serviço",
-            text(root, "xDescServ", "Discriminacao") or "(sem descrição)"]
+def build(root, pdf):
+    """pdf: o módulo fiscal_pdf, com as leituras de campos comuns aos três documentos."""
+    rows = ["Chave de acesso: " + pdf.key_of(root, "chNFSe", "infNFSe"),
+            "Número: %s   Emissão: %s   Local: %s" % (pdf.text(root, "nNFSe"), pdf.date(pdf.text(root, "dhEmi", "dhProc")), pdf.text(root, "xLocEmi")),
+            pdf.party("Prestador", pdf.find(root, "emit", "prest")), pdf.party("Tomador", pdf.find(root, "toma")),
+            "Valor líquido: " + pdf.money(pdf.text(root, "vLiq", "vServ")), "", "Descrição do serviço",
+            pdf.text(root, "xDescServ", "Discriminacao") or "(sem descrição)"]
     return "DANFSE - Documento Auxiliar da NFS-e", rows

@@ -44,10 +44,9 @@ def party(label, e):
 
 
 def key_of(root, tag, inf):
-    key = text(root, tag)
-    if not key and find(root, inf) is not None:
-        key = find(root, inf).get("Id", "")[3:]
-    return key
+    """A chave de acesso: o campo tag, ou o Id do grupo inf sem o prefixo (NFe, CTe, NFS)."""
+    element = find(root, inf)
+    return text(root, tag) or (element.get("Id", "")[3:] if element is not None else "")
 
 
 def danfe(root):
@@ -114,7 +113,7 @@ def render(request):
         raise ValueError("O XML foi alterado após o download.")
     root = ET.fromstring(data)
     kind = request["kind"]
-    title, rows = danfe(root) if kind == "NFe" else dacte(root) if kind == "CTe" else danfse.build(root, text, find, date, money, party) if kind == "NFSe" else (None, None)
+    title, rows = danfe(root) if kind == "NFe" else dacte(root) if kind == "CTe" else danfse.build(root, sys.modules[__name__]) if kind == "NFSe" else (None, None)
     if title is None:
         raise ValueError("Tipo de documento sem PDF: " + kind)
     mark = {"cancelled": "CANCELADA", "replaced": "SUBSTITUÍDA"}.get(request.get("state"), "CANCELADA" if request.get("cancelled") else "")
