@@ -8,7 +8,7 @@ signed by a CA of its own (ca/ca.crt beside this file, made once with openssl; t
 documents under DIR/CNPJ/KIND/NSU.xml (KIND: NFe, CTe, NFSe).
 
 Usage: python3 servidor.py PORT DIR"""
-import base64, datetime, gzip, http.server, json, os, re, socketserver, ssl, subprocess, sys, threading
+import base64, datetime, gzip, http.server, json, os, re, socketserver, ssl, subprocess, sys, threading, types
 import xml.etree.ElementTree as ET
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -135,7 +135,7 @@ class Tunnel(socketserver.StreamRequestHandler):
             tls = context.wrap_socket(self.connection, server_side=True)
         except (ssl.SSLError, OSError):
             return
-        Fiscal(tls, self.client_address, type("Inner", (), {"host": host})())
+        Fiscal(tls, self.client_address, types.SimpleNamespace(host=host))
 
 
 class Server(socketserver.ThreadingTCPServer):
