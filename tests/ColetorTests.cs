@@ -48,6 +48,7 @@ public class ColetorTests
             Assert.Equal(new[] { "NFe", "CTe", "NFSe" }, activity.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value));
             Assert.Contains("Ative o aplicativo", Fixture.Get<Label>(form, "licenseText").Text);
         }
+        using (MainForm form = Open(new Storage(store.Root))) Assert.Equal("Ainda não consultado", Fixture.Get<DataGridView>(form, "activity").Rows[0].Cells[2].Value);
     }
 
     [Fact]

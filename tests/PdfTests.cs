@@ -52,4 +52,18 @@ public class PdfTests
             Assert.Contains("O PDF foi modificado fora do Coletor.", batch.LastError);
         }
     }
+
+    [Fact]
+    public void FullPageKeepsItsLastLine()
+    {
+        Storage store = Fixture.NewStore(); Company c = Fixture.Company(store);
+        string xml = Encoding.UTF8.GetString(Fixture.Nfe("35261299988877700002550010000001011000001010", "Fornecedor Alfa", "2026-12-01", "101", "150.00"));
+        xml = xml.Replace("<total>", string.Concat(Enumerable.Range(2, 52).Select(n => "<det nItem=\"" + n + "\"><prod><xProd>Porca " + n + "</xProd></prod></det>")) + "<total>");
+        store.Commit(c, "NFe", new[] { Fixture.Item(1, Encoding.UTF8.GetBytes(xml)) });
+        Document d = store.Documents.Single();
+        using (PdfBatch batch = new PdfBatch(store, store.Documents)) batch.ProcessDocument(d, null);
+        System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + Path.ChangeExtension(store.DocumentPath(d), ".pdf") + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
+        string shown = p.StandardOutput.ReadToEnd(); p.WaitForExit();
+        Assert.Contains("53. Porca 53", shown);
+    }
 }

@@ -88,7 +88,7 @@ def pdf(title, rows, mark):
         s = b""
         if mark:
             s += b"q 0.8 g BT /F2 90 Tf 0.7071 0.7071 -0.7071 0.7071 150 230 Tm (" + escape(mark) + b") Tj ET Q\n"
-        s += b"BT /F2 13 Tf 40 800 Td (" + escape(title) + b") Tj /F1 8 Tf 0 -14 Td (" + escape("Página %d de %d" % (number, len(pages))) + b") Tj /F1 10 Tf 0 -22 Td 13 TL\n"
+        s += b"BT /F2 13 Tf 40 800 Td (" + escape(title) + b") Tj /F1 8 Tf 0 -14 Td (" + escape("Página %d de %d" % (number, len(pages))) + b") Tj /F1 10 Tf 0 -22 Td 12 TL\n"
         for line in page:
             s += b"(" + escape(line) + b") Tj T*\n"
         s += b"ET"
