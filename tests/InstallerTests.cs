@@ -9,7 +9,7 @@ using Xunit;
 
 public class InstallerTests
 {
-    static readonly string Exe = Path.Combine(Fixture.Root(), "001_DRAREVIOColetorInstalar", "src", "codigo", "DRAREVIO-Coletor-Instalar", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "DRAREVIO-Coletor-Instalar.exe");
+    static readonly string Exe = Path.Combine(Fixture.Root(), "DRAREVIO-Coletor-Instalar", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "DRAREVIO-Coletor-Instalar.exe");
 
     static int Setup(string home, string argument, params string[] dialogs)
     {
